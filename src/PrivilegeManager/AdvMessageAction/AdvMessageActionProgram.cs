@@ -591,7 +591,14 @@ namespace PrivilegeManager.AdvMessageAction
         private static SecurityIdentifier GetUserId()
         {
             var user = WindowsIdentity.GetCurrent();
-            return user.User;
+            try
+            {
+                return user.User;
+            }
+            catch (NotImplementedException)
+            {
+                return new SecurityIdentifier("S-1-22-1-" + user.Token);
+            }
         }
 
         /// <summary>
