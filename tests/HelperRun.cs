@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using PrivilegeManager.AdvMessageAction;
 using Xunit;
 
@@ -44,6 +46,19 @@ namespace AdvMessageAction.Tests
         }
 
         internal string SecureExitEvent => Path.Combine(DataFolder, "secure-exit-event");
+
+        internal string ApprovalRequestFile => Directory.GetFiles(Path.Combine(DataFolder, "Approvals")).Single();
+
+        /// <summary>
+        /// Answers the approval request as an approver does, by setting its Status.
+        /// </summary>
+        internal bool Answer(string status)
+        {
+            XElement request = XElement.Load(ApprovalRequestFile);
+            request.Element("Status").Value = status;
+            request.Save(ApprovalRequestFile);
+            return true;
+        }
 
         internal static Process Start(string program, string arguments)
         {
@@ -98,6 +113,30 @@ namespace AdvMessageAction.Tests
         {
             Find<Button>(form, name).PerformClick();
             return true;
+        }
+
+        internal static bool Type(Form form, string reason)
+        {
+            Find<TextBox>(form, "reasonTextBox").Text = reason;
+            return true;
+        }
+
+        internal static string Status(Form form)
+        {
+            return Find<Label>(form, "statusLabel").Text;
+        }
+
+        internal static string Value(XElement element, string name)
+        {
+            return element.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
+        }
+
+        internal static string Sha1(string path)
+        {
+            using (SHA1 sha1 = SHA1.Create())
+            {
+                return BitConverter.ToString(sha1.ComputeHash(File.ReadAllBytes(path))).Replace("-", "");
+            }
         }
 
         public void Dispose()

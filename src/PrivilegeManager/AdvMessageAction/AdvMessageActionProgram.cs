@@ -226,6 +226,7 @@ namespace PrivilegeManager.AdvMessageAction
 
             Guid actionGuid = new Guid(_actionId);
             _action = xmlLoader.LoadAdvancedMessageAction(actionGuid);
+            _offlineFallbackAllowed = _action.OfflineApprovalFallbackAllowed;
 
             if (_action.OfflineApprovalFallbackAllowed)
             {

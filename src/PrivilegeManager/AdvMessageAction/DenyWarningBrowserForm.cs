@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using Arellia.Data.Contracts.Agent.Approval;
 
 namespace PrivilegeManager.AdvMessageAction
 {
@@ -10,6 +11,8 @@ namespace PrivilegeManager.AdvMessageAction
     public class DenyWarningBrowserForm : Form
     {
         #region Fields
+        private const int JustificationMessageType = 1;
+
         private readonly string _htmlPage;
         private readonly string _title;
         private readonly int _messageType;
@@ -17,10 +20,13 @@ namespace PrivilegeManager.AdvMessageAction
         private readonly string _bodyText;
 
         private readonly WebBrowser browser = new WebBrowser { Name = "browser", Dock = DockStyle.Fill };
+        private readonly TextBox reasonTextBox = new TextBox { Name = "reasonTextBox", Dock = DockStyle.Bottom, Multiline = true, Height = 60 };
         private readonly Label statusLabel = new Label { Name = "statusLabel", Dock = DockStyle.Bottom, Height = 40 };
         private readonly FlowLayoutPanel buttonPanel = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40, FlowDirection = FlowDirection.RightToLeft };
         private readonly Button cancelButton = new Button { Name = "cancelButton", Text = "Cancel", AutoSize = true };
         private readonly Button continueButton = new Button { Name = "continueButton", Text = "Continue", AutoSize = true };
+        private readonly Button requestApprovalButton = new Button { Name = "requestApprovalButton", Text = "Request Approval", AutoSize = true };
+        private readonly Timer approvalTimer = new Timer { Interval = 3000 };
         #endregion
 
         /// <summary>
@@ -40,13 +46,32 @@ namespace PrivilegeManager.AdvMessageAction
             TopMost = true;
             browser.DocumentText = htmlPage;
 
-            buttonPanel.Controls.AddRange(new Control[] { cancelButton, continueButton });
-            Controls.AddRange(new Control[] { browser, statusLabel, buttonPanel });
+            buttonPanel.Controls.AddRange(new Control[] { cancelButton, continueButton, requestApprovalButton });
+            Controls.AddRange(new Control[] { browser, statusLabel, reasonTextBox, buttonPanel });
             AcceptButton = continueButton;
             CancelButton = cancelButton;
 
             continueButton.Click += OnContinueClick;
             cancelButton.Click += (sender, e) => Close();
+            requestApprovalButton.Click += OnRequestApprovalClick;
+            approvalTimer.Tick += OnApprovalTimerTick;
+            FormClosed += (sender, e) => approvalTimer.Stop();
+
+            reasonTextBox.Visible = messageType == JustificationMessageType;
+            requestApprovalButton.Visible = false;
+
+            if (AdvMessageActionProgram._approvalTypeId.HasValue)
+            {
+                AcceptButton = requestApprovalButton;
+                continueButton.Visible = false;
+                reasonTextBox.Visible = false;
+                Load += (sender, e) =>
+                {
+                    ResetErrors();
+                    AdvMessageActionProgram.GetExistingApproval();
+                    ShowApprovalStatus();
+                };
+            }
         }
 
         /// <summary>
@@ -60,8 +85,90 @@ namespace PrivilegeManager.AdvMessageAction
         #region Answers
         private void OnContinueClick(object sender, EventArgs e)
         {
+            if (_messageType == JustificationMessageType)
+            {
+                if (!TakeReason())
+                {
+                    return;
+                }
+
+                if (!AdvMessageActionProgram.SendUserJustificationEx())
+                {
+                    statusLabel.Text = AdvMessageActionProgram.ShortDisplayError;
+                    return;
+                }
+            }
+
             AdvMessageActionProgram.IsSuccess = true;
             Close();
+        }
+
+        private void OnRequestApprovalClick(object sender, EventArgs e)
+        {
+            if (TakeReason())
+            {
+                AdvMessageActionProgram.ProcessApproval();
+                ShowApprovalStatus();
+            }
+        }
+
+        private void OnApprovalTimerTick(object sender, EventArgs e)
+        {
+            ResetErrors();
+            AdvMessageActionProgram.RefreshApproval();
+            ShowApprovalStatus();
+        }
+
+        /// <summary>
+        /// Hands the typed reason to the program, or asks for one.
+        /// </summary>
+        private bool TakeReason()
+        {
+            if (reasonTextBox.Text.Trim().Length == 0)
+            {
+                statusLabel.Text = "Please enter a reason.";
+                return false;
+            }
+
+            AdvMessageActionProgram.reasonText = reasonTextBox.Text;
+            ResetErrors();
+            return true;
+        }
+
+        private static void ResetErrors()
+        {
+            AdvMessageActionProgram.ShortDisplayError = "NoError";
+            AdvMessageActionProgram.FirstError = "";
+        }
+
+        /// <summary>
+        /// Closes once approved, waits while pending, says so when denied, else asks for a reason to request approval.
+        /// </summary>
+        private void ShowApprovalStatus()
+        {
+            ApprovalRequestStatusEnum? status = AdvMessageActionProgram.GetApprovalStatus();
+            string error = AdvMessageActionProgram.ShortDisplayError == "NoError" ? "" : AdvMessageActionProgram.ShortDisplayError;
+
+            reasonTextBox.Visible = requestApprovalButton.Visible = status == null;
+            statusLabel.Text = error;
+
+            if (status == ApprovalRequestStatusEnum.Approved)
+            {
+                AdvMessageActionProgram.IsSuccess = true;
+                Close();
+            }
+            else if (status == ApprovalRequestStatusEnum.Pending)
+            {
+                AdvMessageActionProgram.IsPendingOnlineApproval = true;
+                statusLabel.Text = ("Your request is waiting for an approver.\n" + error).Trim();
+                approvalTimer.Start();
+            }
+            else if (status == ApprovalRequestStatusEnum.Denied)
+            {
+                approvalTimer.Stop();
+                statusLabel.Text = "Your request was denied.";
+                cancelButton.Text = "Close";
+            }
         }
         #endregion
     }
