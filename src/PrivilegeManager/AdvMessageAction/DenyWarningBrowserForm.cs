@@ -64,7 +64,6 @@ namespace PrivilegeManager.AdvMessageAction
             {
                 AcceptButton = requestApprovalButton;
                 continueButton.Visible = false;
-                reasonTextBox.Visible = false;
                 Load += (sender, e) =>
                 {
                     ResetErrors();
