@@ -124,6 +124,7 @@ namespace AdvMessageAction.Tests
                 Assert.Equal(HelperRun.PolicyId, HelperRun.Value(justification, "PolicyId"));
                 Assert.StartsWith("S-1-", HelperRun.Value(justification, "UserSid"));
                 Assert.Contains(HelperRun.Sha1(HelperRun.TargetPath), HelperRun.Value(justification, "FileHahes"));
+                Assert.Contains(HelperRun.Sha1(HelperRun.ParentPath), HelperRun.Value(justification, "ParentFileHahes"));
                 Assert.Contains(HelperRun.Sha1(secondaryFile), HelperRun.Value(justification, "SecondaryFileHahes"));
                 Assert.True(File.Exists(run.SecureExitEvent));
             }
@@ -162,6 +163,7 @@ namespace AdvMessageAction.Tests
                 Assert.Equal("monthly report", HelperRun.Value(request, "UserReason"));
                 Assert.Equal(HelperRun.TargetPath, HelperRun.Value(request, "FilePath"));
                 Assert.Equal(HelperRun.Sha1(HelperRun.TargetPath), HelperRun.Value(request, "Hash.SHA1"));
+                Assert.Equal(HelperRun.Sha1(HelperRun.ParentPath), HelperRun.Value(request, "ParentHash.SHA1"));
                 Assert.Equal(HelperRun.TargetPath + " 600", HelperRun.Value(request, "Commandline"));
                 Assert.Equal("true", HelperRun.Value(request, "OfflineFallbackEnabled"));
                 Assert.NotNull(HelperRun.Value(XElement.Load(run.ApprovalRequestFile), "ConsumedMetadata"));

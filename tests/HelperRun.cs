@@ -24,6 +24,7 @@ namespace AdvMessageAction.Tests
         internal const string ApprovalActionId = "6a0f3c52-8d1e-4b7a-9c35-1f2e4d5a6b03";
         internal const string PolicyId = "4c2e1d0b-7a69-4f58-8e37-2d1c0b9a8f76";
         internal const string TargetPath = "/bin/sleep";
+        internal const string ParentPath = "/bin/sh";
 
         internal readonly string DataFolder = Path.Combine(Path.GetTempPath(), "advmessage-" + Guid.NewGuid());
         internal readonly Process Target = Start(TargetPath, "600");
@@ -41,7 +42,7 @@ namespace AdvMessageAction.Tests
             Environment.SetEnvironmentVariable("ACACTION_TARGET_PATH", TargetPath);
             Environment.SetEnvironmentVariable("ACACTION_TARGET_COMMANDLINE", commandLine);
             Environment.SetEnvironmentVariable("ACACTION_PARENT_PID", Process.GetCurrentProcess().Id.ToString());
-            Environment.SetEnvironmentVariable("ACACTION_PARENT_PATH", "/bin/sh");
+            Environment.SetEnvironmentVariable("ACACTION_PARENT_PATH", ParentPath);
             Environment.SetEnvironmentVariable("ACACTION_SECURE_EXIT_EVENT", SecureExitEvent);
         }
 

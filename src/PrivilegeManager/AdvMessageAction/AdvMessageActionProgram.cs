@@ -663,9 +663,9 @@ namespace PrivilegeManager.AdvMessageAction
 
                 eventData.FileHahes = FileUtils.ComputeAllHashesForFilePath(_hashFactory, parentProcessFilePath);
 
-                if (!string.IsNullOrEmpty(parentProcessFilePath))
+                if (!string.IsNullOrEmpty(_targetProcessParentProgramFileSpec))
                 {
-                    eventData.ParentFileHahes = FileUtils.ComputeAllHashesForFilePath(_hashFactory, parentProcessFilePath);
+                    eventData.ParentFileHahes = FileUtils.ComputeAllHashesForFilePath(_hashFactory, _targetProcessParentProgramFileSpec);
                 }
 
                 if (!string.IsNullOrEmpty(_commandLine))
@@ -758,9 +758,9 @@ namespace PrivilegeManager.AdvMessageAction
         {
             if (includeParent)
             {
-                if (!string.IsNullOrEmpty(parentProcessFilePath))
+                if (!string.IsNullOrEmpty(_targetProcessParentProgramFileSpec))
                 {
-                    AddHashesToMetadata(metadata, parentProcessFilePath, "ParentSha1", "Parent");
+                    AddHashesToMetadata(metadata, _targetProcessParentProgramFileSpec, "ParentSha1", "Parent");
                 }
             }
 
