@@ -639,6 +639,10 @@ namespace PrivilegeManager.AdvMessageAction
                 catch (Exception)
                 {
                 }
+                finally
+                {
+                    eventLog.Dispose();
+                }
             }
         }
         #endregion
