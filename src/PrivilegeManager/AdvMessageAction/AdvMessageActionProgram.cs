@@ -38,7 +38,7 @@ namespace PrivilegeManager.AdvMessageAction
         #region Local/Static
         protected System.Threading.CancellationTokenSource ProcessMonitorTokenSource = new System.Threading.CancellationTokenSource();
 
-        private static string parentProcessFilePath;
+        private static string targetProcessFilePath;
         public static string reasonText;
         private static string _commandLine;
         public static string Errorstr;
@@ -329,9 +329,9 @@ namespace PrivilegeManager.AdvMessageAction
 
         public void Run()
         {
-            StartMonitoringForTargetProccessBeingAlive(_targetProcessHandle);
+            StartMonitoringForTargetProcessBeingAlive(_targetProcessHandle);
 
-            String policyId;
+            String filePath;
 
             try
             {
@@ -342,8 +342,8 @@ namespace PrivilegeManager.AdvMessageAction
                 InternalReportError("Failed to parse command line \"" + ex.Message + "\".");
             }
 
-            policyId = _targetProcessProgramFileSpec;
-            var formatteddata = HtmlTokenReplacer.reformatHtml(_action.Message, policyId);
+            filePath = _targetProcessProgramFileSpec;
+            var formatteddata = HtmlTokenReplacer.reformatHtml(_action.Message, filePath);
 
             //Get the FormForm Body text from the <p> </p>
             int pStart = formatteddata.IndexOf("<p>");
@@ -366,7 +366,7 @@ namespace PrivilegeManager.AdvMessageAction
         }
         protected Task ProcessMonitorTask;
 
-        private void StartMonitoringForTargetProccessBeingAlive(IntPtr processHandle)
+        private void StartMonitoringForTargetProcessBeingAlive(IntPtr processHandle)
         {
             if (processHandle == IntPtr.Zero)
             {
@@ -647,9 +647,9 @@ namespace PrivilegeManager.AdvMessageAction
         }
         #endregion
 
-        private static void setparentProcessFilePath()
+        private static void setTargetProcessFilePath()
         {
-            parentProcessFilePath = _targetProcessProgramFileSpec;
+            targetProcessFilePath = _targetProcessProgramFileSpec;
         }
 
         /// <summary>
@@ -661,11 +661,11 @@ namespace PrivilegeManager.AdvMessageAction
 
             try
             {
-                setparentProcessFilePath();
+                setTargetProcessFilePath();
 
                 var eventData = new ACJustificationInternal();
 
-                eventData.FileHahes = FileUtils.ComputeAllHashesForFilePath(_hashFactory, parentProcessFilePath);
+                eventData.FileHahes = FileUtils.ComputeAllHashesForFilePath(_hashFactory, targetProcessFilePath);
 
                 if (!string.IsNullOrEmpty(_targetProcessParentProgramFileSpec))
                 {
@@ -675,7 +675,7 @@ namespace PrivilegeManager.AdvMessageAction
                 if (!string.IsNullOrEmpty(_commandLine))
                 {
                     eventData.Arguments = _commandLine;
-                    string fpath = ProcUtils.GetSecondaryFilePathFromCommandline(_commandLine, new string[] { parentProcessFilePath });
+                    string fpath = ProcUtils.GetSecondaryFilePathFromCommandline(_commandLine, new string[] { targetProcessFilePath });
 
                     if (!string.IsNullOrEmpty(fpath))
                     {
@@ -686,7 +686,7 @@ namespace PrivilegeManager.AdvMessageAction
                 if (_localAcsControl != null)
                 {
                     eventData.PolicyId = new Guid(_policyId);
-                    eventData.FilePath = parentProcessFilePath;
+                    eventData.FilePath = targetProcessFilePath;
                     eventData.UserSid = UserSid.ToString();
                     eventData.Justification = reasonText;
 
@@ -771,7 +771,7 @@ namespace PrivilegeManager.AdvMessageAction
             if (!string.IsNullOrEmpty(_commandLine))
             {
                 metadata.Add(XName.Get("{urn://metadata.arellia.com/}Commandline"), _commandLine);
-                string fpath = ProcUtils.GetSecondaryFilePathFromCommandline(_commandLine, new string[] { parentProcessFilePath });
+                string fpath = ProcUtils.GetSecondaryFilePathFromCommandline(_commandLine, new string[] { targetProcessFilePath });
 
                 if (!string.IsNullOrEmpty(fpath))
                 {
@@ -788,14 +788,14 @@ namespace PrivilegeManager.AdvMessageAction
 
             try
             {
-                setparentProcessFilePath();
+                setTargetProcessFilePath();
                 metadata = new MetadataValueCollection();
                 metadata.Add(XName.Get("{urn://metadata.arellia.com/}PolicyId"), _policyId);
                 metadata.Add(XName.Get("{urn://metadata.arellia.com/}UserReason"), reasonText);
-                metadata.Add(XName.Get("{urn://metadata.arellia.com/}FilePath"), parentProcessFilePath);
+                metadata.Add(XName.Get("{urn://metadata.arellia.com/}FilePath"), targetProcessFilePath);
 
-                AddHashesToMetadata(metadata, parentProcessFilePath);
-                GetFileVersionInfo(parentProcessFilePath, metadata);
+                AddHashesToMetadata(metadata, targetProcessFilePath);
+                GetFileVersionInfo(targetProcessFilePath, metadata);
 
                 AddAdditionalProcessInfo(metadata, includeParent);
             }
