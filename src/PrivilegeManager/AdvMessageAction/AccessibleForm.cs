@@ -21,12 +21,12 @@ namespace PrivilegeManager.AdvMessageAction
 			form1.AccessibleName = titleStr;
 			if (m_bnarratorrunning == true)
 			{
-				m_htmlPage = GetTextFromhtml(m_htmlPage);
+				m_htmlPage = GetTextFromHtml(m_htmlPage);
 			}
 			form1.AccessibleDescription +=headerstr;
 		}
 
-		private string GetTextFromhtml(string htmlStr)
+		private string GetTextFromHtml(string htmlStr)
 		{
 			string strHtml = "No Text Found";
 			int nBodyStart = htmlStr.IndexOf("</table>",0);
@@ -39,7 +39,7 @@ namespace PrivilegeManager.AdvMessageAction
 			while (nTableStart >= 0)
 			{
 				int nTableEnd = strHtml.IndexOf(">",nTableStart);
-				strHtml = IngnoreStr(nTableStart, (nTableEnd+1), strHtml);
+				strHtml = IgnoreStr(nTableStart, (nTableEnd+1), strHtml);
 				nTableStart = strHtml.IndexOf("<table");
 			}
 			strHtml = strHtml.Replace("</table>","");
@@ -47,7 +47,7 @@ namespace PrivilegeManager.AdvMessageAction
 			while (nTdStart >= 0)
 			{
 				int nTdEnd       = strHtml.IndexOf (">",nTdStart)+1;
-				strHtml = IngnoreStr (nTdStart, nTdEnd, strHtml);
+				strHtml = IgnoreStr (nTdStart, nTdEnd, strHtml);
 				nTdStart = strHtml.IndexOf("<td");
 			}
 			strHtml = strHtml.Replace("</td>","");
@@ -57,7 +57,7 @@ namespace PrivilegeManager.AdvMessageAction
 			while( nTrStart >= 0 )
 			{
 				int nTrEnd = strHtml.IndexOf (">",nTrStart)+1;
-				strHtml = IngnoreStr (nTrStart, nTrEnd, strHtml);
+				strHtml = IgnoreStr (nTrStart, nTrEnd, strHtml);
 				nTrStart = strHtml.IndexOf("<tr");
 			}
 			strHtml = strHtml.Replace("</tr>","");
@@ -65,8 +65,8 @@ namespace PrivilegeManager.AdvMessageAction
 			int nHrefStart = strHtml.IndexOf("<a href");
 			while (nHrefStart >= 0)
 			{
-				int nTrEnd = strHtml.IndexOf (">",nHrefStart)+1;
-				strHtml = IngnoreStr (nHrefStart, nTrEnd, strHtml);
+				int nHrefEnd = strHtml.IndexOf (">",nHrefStart)+1;
+				strHtml = IgnoreStr (nHrefStart, nHrefEnd, strHtml);
 				nHrefStart = strHtml.IndexOf("<a href");
 			}
 			strHtml = strHtml.Replace("</body>","");
@@ -75,17 +75,17 @@ namespace PrivilegeManager.AdvMessageAction
 			while (nCommentStart >= 0)
 			{
 				int nCommentEnd = strHtml.IndexOf(">",nCommentStart)+1;
-				strHtml = IngnoreStr (nCommentStart, nCommentEnd, strHtml);
+				strHtml = IgnoreStr (nCommentStart, nCommentEnd, strHtml);
 				nCommentStart = strHtml.IndexOf("<!--");
 			}
 			return strHtml;
 		}
 
-		private string IngnoreStr(int nTrStart, int nTrEnd, string RetStr)
+		private string IgnoreStr(int nStart, int nEnd, string strSource)
 		{
-			string strRet = RetStr.Substring (0, nTrStart);
-			int nEndLen = RetStr.Length;
-			strRet += RetStr.Substring (nTrEnd);
+			string strRet = strSource.Substring (0, nStart);
+			int nEndLen = strSource.Length;
+			strRet += strSource.Substring (nEnd);
 			return strRet;
 		}	
 		#region Name Implementation
