@@ -84,7 +84,6 @@ namespace PrivilegeManager.AdvMessageAction
 		private string IgnoreStr(int nStart, int nEnd, string strSource)
 		{
 			string strRet = strSource.Substring (0, nStart);
-			int nEndLen = strSource.Length;
 			strRet += strSource.Substring (nEnd);
 			return strRet;
 		}	

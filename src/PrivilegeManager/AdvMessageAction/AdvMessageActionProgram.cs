@@ -506,7 +506,7 @@ namespace PrivilegeManager.AdvMessageAction
                 if (!allOkToContinue)
                 {
                     var ExceptionData = "One or more Helper Application Payload values were invalid.  Exiting...";
-                    Logger.Error($"{ExceptionData}");
+                    Logger.Error(ExceptionData);
                     throw new Exception(ExceptionData);
                 }
             }
@@ -707,7 +707,6 @@ namespace PrivilegeManager.AdvMessageAction
             catch (System.Exception ex)
             {
                 InternalReportError("NotifyUserJustification failed:" + ex.ToString());
-                string Errorstr = string.Format("NotifyUserJustification failed: {0}", ex.Message);
                 FillShortErrorMessage(ex.Message);
 
                 DetailedError += "\n NotifyUserJustification failed \n ";
@@ -834,13 +833,7 @@ namespace PrivilegeManager.AdvMessageAction
             string Error;
             try
             {
-                ApprovalRequest approvalRequest;
-
-
-                approvalRequest = AgentController.GetLocalControl().RequestApproval(approvalTypeId, metadata);
-
-
-                return approvalRequest;
+                return AgentController.GetLocalControl().RequestApproval(approvalTypeId, metadata);
             }
             catch (ServerTooBusyException)
             {
@@ -877,7 +870,6 @@ namespace PrivilegeManager.AdvMessageAction
                     }
                 }
 
-                string Errorstr = string.Format("CreateApprovalRequest failed: {0}", ex.Message);
                 FillShortErrorMessage(ex.Message);
 
                 DetailedError += "\n CreateApprovalRequest failed \n ";
@@ -936,8 +928,6 @@ namespace PrivilegeManager.AdvMessageAction
             }
             catch (Exception ex)
             {
-                string Errorstr = String.Format("InitiateApprovalRequest failed: {0} ",
-                                              ex.Message);
                 FillShortErrorMessage(ex.Message);
 
                 DetailedError += "\n InitiateApprovalRequest failed InitiateApprovalRequest failed \n ";
