@@ -345,7 +345,7 @@ namespace PrivilegeManager.AdvMessageAction
             filePath = _targetProcessProgramFileSpec;
             var formatteddata = HtmlTokenReplacer.reformatHtml(_action.Message, filePath);
 
-            //Get the FormForm Body text from the <p> </p>
+            //Get the form body text from the <p> </p>
             int pStart = formatteddata.IndexOf("<p>");
             int pEnd = formatteddata.IndexOf("</p>", pStart);
             string bodyText = formatteddata.Substring(pStart + 3, pEnd - pStart - 3);
